@@ -136,6 +136,9 @@ namespace WMVLibrary
 		public static void WriteWMVTags(string filename, WMVTags tags)
 		{
 			WMVTags currentTags=new WMVTags();
+			// Resets the shared struct (hidden here by the parameter) so values from a previously
+			// read file do not leak into currentTags.
+			mainClass.tags = new WMVTags();
 			// The editor is left open so WriteTags can modify the same header before the editor is
 			// closed.
 			currentTags = FillTags(filename, true, true);
@@ -583,6 +586,8 @@ namespace WMVLibrary
 				// rating2 instead.
 				WriteStringTag("WM/ParentalRating", tags.contentRating);
 			}
+			if(tags.rating2Toggle)
+				WriteStringTag("WM/ParentalRating", tags.rating2);
 			if(tags.releaseDateToggle)
 				WriteStringTag("WM/Year", tags.releaseDate);
 			if(tags.screenWriterToggle)
@@ -737,21 +742,20 @@ namespace WMVLibrary
 					Marshal.WriteByte(ptr3, i, cd.data[i]);
 				}
 
-				// 17 bytes: MIME pointer 4, picture type 1, description pointer 4, data length 4,
-				// data pointer 4.
-				byte[] binArr = new byte[17];
+				// Packed: MIME pointer, picture type 1, description pointer, data length 4, data
+				// pointer, each pointer IntPtr.Size bytes.
+				byte[] binArr = new byte[3 * IntPtr.Size + 5];
 
 				
 					MemoryStream mStream = new MemoryStream(binArr);
 					BinaryWriter bWriter = new BinaryWriter(mStream);
 		
-					// Pointers are written as 32 bit values, so this layout only fits a 32 bit
-					// process.
-					bWriter.Write((Int32)ptr1.ToInt32());
+					// Pointers are written at the process's pointer size.
+					bWriter.Write(BitConverter.GetBytes(ptr1.ToInt64()), 0, IntPtr.Size);
 					bWriter.Write((byte)3);
-					bWriter.Write((Int32)ptr2.ToInt32());
+					bWriter.Write(BitConverter.GetBytes(ptr2.ToInt64()), 0, IntPtr.Size);
 					bWriter.Write((uint)cd.data.Length);
-					bWriter.Write((uint)ptr3.ToInt32());
+					bWriter.Write(BitConverter.GetBytes(ptr3.ToInt64()), 0, IntPtr.Size);
 		
 					bWriter.Close();
 					mStream.Close();
@@ -768,8 +772,8 @@ namespace WMVLibrary
 		}
 
 		/// <summary>
-		/// Reads back the 17 byte layout written by WriteCoverArt, following the stored 32 bit
-		/// pointers.
+		/// Reads back the packed layout written by WriteCoverArt, following the stored pointers of
+		/// the process's pointer size.
 		/// </summary>
 		private static void ByteArrayToWMPicture(byte[] bytearray, ref structWMPicture picture)
 		{
@@ -779,15 +783,15 @@ namespace WMVLibrary
 		
 				
 			
-				IntPtr ptr1=(IntPtr)bReader.ReadInt32();
+				IntPtr ptr1=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
 				picture.MIMEType=Marshal.PtrToStringUni(ptr1);
 				picture.pictureType=bReader.ReadByte();
-				IntPtr ptr2=(IntPtr)bReader.ReadInt32();
+				IntPtr ptr2=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
 				picture.description=Marshal.PtrToStringUni(ptr2);
 
 				// A negative length here would make Array.Resize throw.
 				int dataLen=bReader.ReadInt32();
-				IntPtr ptrData=(IntPtr)bReader.ReadInt32();
+				IntPtr ptrData=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
 				
 				picture.dataLen=(ulong)dataLen;
 				Array.Resize(ref picture.data, (int)picture.dataLen);
