@@ -17,7 +17,7 @@ typedef int32_t HRESULT;
 #define E_NOTIMPL				((HRESULT)0x80004001)
 #define E_NOINTERFACE			((HRESULT)0x80004002)
 #define E_FAIL					((HRESULT)0x80004005)
-#define E_INVALIDARG			((HRESULT)0x80070057)
+#define NS_E_INVALID_REQUEST	((HRESULT)0xC00D002B)
 #define NS_E_FILE_OPEN_FAILED	((HRESULT)0xC00D001D)
 #define ASF_E_NOTFOUND			((HRESULT)0xC00D07F0)
 
@@ -213,14 +213,14 @@ static HRESULT store(Attr *a, int32_t type, const uint8_t *value, uint64_t lengt
 {
 	Buf b = { NULL, 0 };
 	if (type < T_DWORD || type > T_GUID)
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	a->type = type;
 	if (fromLibrary && isPicture(a))
 	{
 		const uint16_t *mime, *description;
 		const uint8_t *data;
 		if (length != PICTURE_SIZE)
-			return E_INVALIDARG;
+			return NS_E_INVALID_REQUEST;
 		memcpy(&mime, value, sizeof(void *));
 		memcpy(&description, value + sizeof(void *) + 1, sizeof(void *));
 		memcpy(&data, value + 2 * sizeof(void *) + 5, sizeof(void *));
@@ -243,7 +243,7 @@ static HRESULT store(Attr *a, int32_t type, const uint8_t *value, uint64_t lengt
 	if (b.n > 0xFFFF)
 	{
 		free(b.p);
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	}
 	free(a->value);
 	a->value = b.p;
@@ -470,7 +470,7 @@ static HRESULT save(Editor *e)
 	temp = malloc(strlen(e->path) + 5);
 	sprintf(temp, "%s.tmp", e->path);
 	in = fopen(e->path, "rb");
-	out = fopen(temp, "wb");
+	out = in ? fopen(temp, "wb") : NULL;
 	if (!in || !out || fseeko(in, 0, SEEK_END))
 	{
 		if (in)
@@ -603,11 +603,11 @@ static HRESULT GetMarker(void *self, uint16_t index, uint16_t *name, uint16_t *n
 	Marker *m;
 	uint16_t need;
 	if (index >= e->markerCount)
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	m = &e->markers[index];
 	need = (uint16_t)(wlen(m->name) + 1);
 	if (name && *nameLength < need)
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	if (name)
 		memcpy(name, m->name, need * 2);
 	*nameLength = need;
@@ -629,7 +629,7 @@ static HRESULT RemoveMarker(void *self, uint64_t index)
 {
 	Editor *e = EDITOR(self);
 	if (index >= (uint64_t)e->markerCount)
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	free(e->markers[index].name);
 	memmove(&e->markers[index], &e->markers[index + 1], (--e->markerCount - index) * sizeof(Marker));
 	e->dirty = 1;
@@ -666,7 +666,7 @@ static HRESULT GetAttributeByIndexEx(void *self, uint16_t stream, uint16_t index
 	}
 	need = (uint16_t)(wlen(a->name) + 1);
 	if ((name && *nameLength < need) || (value && *length < n))
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	if (name)
 		memcpy(name, a->name, need * 2);
 	if (value)
@@ -694,7 +694,7 @@ static HRESULT AddAttribute(void *self, uint16_t stream, const uint16_t *name, u
 	Editor *e = EDITOR(self);
 	HRESULT hr;
 	if (stream)
-		return E_INVALIDARG;
+		return NS_E_INVALID_REQUEST;
 	hr = store(slot(e, wcopy(name, wlen(name) * 2), 0), type, value, length, 1);
 	if (hr != S_OK)
 	{
