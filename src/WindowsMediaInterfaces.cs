@@ -55,13 +55,13 @@ namespace WMVLibrary
 			[In, Out] ref ushort pcchNameLen,  out WMT_ATTR_DATATYPE pType,
 			[Out, MarshalAs(UnmanagedType.LPArray)] byte[] pValue, [In, Out]ref ushort pcbLength) ;
 
-	    ulong  	GetAttributeByName([In, Out]ref ushort pwStreamNum,
+	    void  	GetAttributeByName([In, Out]ref ushort pwStreamNum,
 			[In, MarshalAs(UnmanagedType.LPWStr)]string pszName, 
 			out WMT_ATTR_DATATYPE pType, 
 			[Out, MarshalAs(UnmanagedType.LPArray)] byte[] pValue, 
 			[In, Out]ref	ushort pcbLength) ;
 
-		ulong SetAttribute(
+		void SetAttribute(
 			[In] 	ushort wStreamNum, 	
 			[In, MarshalAs(UnmanagedType.LPWStr)]	string pszName, 
 			[In]	WMT_ATTR_DATATYPE pType, 
@@ -83,7 +83,7 @@ namespace WMVLibrary
 	        [In] ulong pcnsMarkerNameTime);
 
 	    void  RemoveMarker(
-	        [In] ulong pcnsMarkerNameTime);
+	        [In] ushort pcnsMarkerNameTime);
 
 	    void  GetScriptCount(
 	        [Out] out ushort pcScripts);
@@ -106,7 +106,7 @@ namespace WMVLibrary
 	        [In] ushort wIndex);
 
 	    void  GetCodecInfoCount(
-	       out ushort wIndex);
+	       out uint wIndex);
 	        
 	    void  GetCodecInfo( 
 	        [In] ushort wIndex , 
@@ -158,7 +158,7 @@ namespace WMVLibrary
 			[In] 	WMT_ATTR_DATATYPE Type,	
 			[In] 	ushort wLangIndex, 	
 			[In, MarshalAs(UnmanagedType.LPArray)] byte[] pValue, 
-			[In] 	ulong dwLength); 
+			[In] 	uint dwLength); 
 
 	   
 		void	AddAttribute(
@@ -168,7 +168,7 @@ namespace WMVLibrary
 			[In] 	WMT_ATTR_DATATYPE Type,	
 			[In] 	ushort wLangIndex, 	
 			[In, MarshalAs(UnmanagedType.LPArray)] byte[] pValue, 	
-			[In] 	ulong dwLength) ; 
+			[In] 	uint dwLength) ; 
 
 
 	    /// <summary>
@@ -186,6 +186,7 @@ namespace WMVLibrary
 	        [In, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwszName , 
 	        [In, MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwszDescription , 
 	         [In] WMT_CODEC_INFO_TYPE	pCodecType , 
+	         [In] ushort	cbCodecInfo , 
 	         [In] [MarshalAs(UnmanagedType.LPArray)] byte[]	pbCodecInfo); 
 
 
@@ -206,14 +207,14 @@ namespace WMVLibrary
 	    /// </summary>
 	    void  Open([In, MarshalAs(UnmanagedType.LPWStr)] string pwszFilename);
 
-	    void  Flush();
-
 	    void  Close();
+
+	    void  Flush();
 
 	    void  OpenEx(
 	        [In, MarshalAs(UnmanagedType.LPWStr)] string pwszFilename,
-	        [In] ulong dwDesiredAccess,
-	        [In] ulong dwShareMode);
+	        [In] uint dwDesiredAccess,
+	        [In] uint dwShareMode);
 
 	}
 	#endregion

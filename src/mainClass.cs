@@ -266,12 +266,12 @@ namespace WMVLibrary
 			}
 			finally
 			{
-				// When reading, the editor is flushed and dropped here; when writing it stays open
+				// When reading, the editor is closed and dropped here; when writing it stays open
 				// for WriteWMVTags.
 				if(!leaveOpen)
 				{
 					//close the DB
-					metadataEditor.Flush();
+					metadataEditor.Close();
 					//leave the DCOM
 					metadataEditor=null;
 				}
@@ -456,10 +456,10 @@ namespace WMVLibrary
 					break;
 			}
 
-			// Hashtable.Add throws on a duplicate name, so the same known tag twice in the header
-			// fails the whole read.
+			// A known tag held more than once keeps the index of its last copy, whose value is
+			// the one decoded.
 			if (knownTag)
-				attributesHash.Add(tagName, index);
+				attributesHash[tagName] = index;
 		}
 
 		/// <summary>Clears the toggles of tag1 for all items whose values are equal 
@@ -533,8 +533,8 @@ namespace WMVLibrary
 			if(tags.authorToggle)
 				WriteStringTag("Author", tags.author); 
 			if(tags.categoryToggle)
-				WriteStringTag("WM/UniqueFileIdentifier", 
-					"X_id={"+tags.category+"}"); 
+				WriteStringTag("WM/UniqueFileIdentifier", ((tags.category == null) || (tags.category == "")) ?
+					tags.category : "X_id={"+tags.category+"}"); 
 			if(tags.chaptersToggle)			
 				WriteChapters(tags.chapters);
 			if(tags.collectionIDToggle)
@@ -610,7 +610,7 @@ namespace WMVLibrary
 		{		
 			ushort index=0;
 			// A null data array throws here, before the try block.
-			ulong length = (ulong) data.Length;
+			uint length = (uint) data.Length;
 			
 			try
 			{				

@@ -9,7 +9,8 @@ namespace WMVLibrary.Tests
 	/// <summary>
 	/// Jobs of mainClass on copies of data/sample.wmv, made with ffmpeg from an ffmetadata file
 	/// (title, artist, copyright, comment, genre, album, album_artist, chapters "Opening" at 0 s
-	/// and "Ending" at 1 s) with -metadata WM/Year=2026 -c:v wmv2, 2 s long.
+	/// and "Ending" at 1 s) with -metadata WM/Year=2026 -c:v wmv2, 2 s long; a second WM/Genre
+	/// descriptor, "Comedy", was then put in before "Drama".
 	/// </summary>
 	public class WMVTagsTests : IDisposable
 	{

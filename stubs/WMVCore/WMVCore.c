@@ -11,6 +11,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/file.h>
 
 typedef int32_t HRESULT;
 #define S_OK					0
@@ -56,6 +57,7 @@ struct Editor
 	Iface metadataEditor, headerInfo;
 	uint32_t refs;
 	char *path;
+	FILE *file;			/* held open and locked from Open to Close */
 	uint8_t *header;		/* the Header Object as the file now holds it */
 	uint64_t headerSize, preroll, playDuration;
 	Attr *attrs;
@@ -288,6 +290,8 @@ static void clear(Editor *e)
 	free(e->markers);
 	free(e->header);
 	free(e->path);
+	if (e->file)
+		fclose(e->file);
 	memset(&e->path, 0, sizeof(Editor) - offsetof(Editor, path));
 }
 
@@ -337,7 +341,10 @@ static HRESULT parse(Editor *e)
 				size_t length = get(&r, 2);
 				const uint8_t *value = take(&r, length);
 				if (!r.bad && type < 6)
-					store(slot(e, wcopy(name, nameLength), 1), asfToWmt[type], value, length, 0);
+				{
+					Attr a = { wcopy(name, nameLength), asfToWmt[type] };
+					store(slot(e, a.name, contentIndex(&a) >= 0), a.type, value, length, 0);
+				}
 			}
 		}
 		else if (!memcmp(id, MARKER_ID, 16))
@@ -469,12 +476,10 @@ static HRESULT save(Editor *e)
 
 	temp = malloc(strlen(e->path) + 5);
 	sprintf(temp, "%s.tmp", e->path);
-	in = fopen(e->path, "rb");
+	in = e->file;
 	out = in ? fopen(temp, "wb") : NULL;
 	if (!in || !out || fseeko(in, 0, SEEK_END))
 	{
-		if (in)
-			fclose(in);
 		if (out)
 			fclose(out);
 		free(temp);
@@ -491,13 +496,16 @@ static HRESULT save(Editor *e)
 	fseeko(in, (off_t)e->headerSize, SEEK_SET);
 	while ((n = fread(chunk, 1, sizeof chunk, in)) > 0)
 		fwrite(chunk, 1, n, out);
-	fclose(in);
 	if (fclose(out) || rename(temp, e->path))
 	{
 		free(temp);
 		free(b.p);
 		return E_FAIL;
 	}
+	fclose(in);
+	e->file = fopen(e->path, "rb");
+	if (e->file)
+		flock(fileno(e->file), LOCK_EX | LOCK_NB);
 	free(temp);
 	free(e->header);
 	e->header = b.p;
@@ -561,8 +569,13 @@ static HRESULT Open(void *self, const uint16_t *filename)
 	iconv(utf8, &in, &inLeft, &out, &outLeft);
 	iconv_close(utf8);
 	f = fopen(e->path, "rb");
-	if (!f)
+	if (!f || flock(fileno(f), LOCK_EX | LOCK_NB))
+	{
+		if (f)
+			fclose(f);
 		return NS_E_FILE_OPEN_FAILED;
+	}
+	e->file = f;
 	if (fread(head, 1, 30, f) == 30 && !memcmp(head, HEADER_ID, 16) && rd(head + 16, 8) >= 30 && rd(head + 16, 8) < 0x10000000)
 	{
 		e->headerSize = rd(head + 16, 8);
@@ -571,7 +584,6 @@ static HRESULT Open(void *self, const uint16_t *filename)
 		if (fread(e->header, 1, e->headerSize, f) == e->headerSize)
 			hr = parse(e);
 	}
-	fclose(f);
 	if (hr != S_OK)
 		clear(e);
 	return hr;
@@ -625,10 +637,10 @@ static HRESULT AddMarker(void *self, const uint16_t *name, uint64_t time)
 	return S_OK;
 }
 
-static HRESULT RemoveMarker(void *self, uint64_t index)
+static HRESULT RemoveMarker(void *self, uint16_t index)
 {
 	Editor *e = EDITOR(self);
-	if (index >= (uint64_t)e->markerCount)
+	if (index >= e->markerCount)
 		return NS_E_INVALID_REQUEST;
 	free(e->markers[index].name);
 	memmove(&e->markers[index], &e->markers[index + 1], (--e->markerCount - index) * sizeof(Marker));
@@ -679,7 +691,7 @@ static HRESULT GetAttributeByIndexEx(void *self, uint16_t stream, uint16_t index
 }
 
 static HRESULT ModifyAttribute(void *self, uint16_t stream, uint16_t index, int32_t type, uint16_t language,
-	const uint8_t *value, uint64_t length)
+	const uint8_t *value, uint32_t length)
 {
 	Editor *e = EDITOR(self);
 	if (stream || index >= e->attrCount)
@@ -689,7 +701,7 @@ static HRESULT ModifyAttribute(void *self, uint16_t stream, uint16_t index, int3
 }
 
 static HRESULT AddAttribute(void *self, uint16_t stream, const uint16_t *name, uint16_t *index, int32_t type,
-	uint16_t language, const uint8_t *value, uint64_t length)
+	uint16_t language, const uint8_t *value, uint32_t length)
 {
 	Editor *e = EDITOR(self);
 	HRESULT hr;
@@ -719,9 +731,9 @@ static HRESULT DeleteAttribute(void *self, uint16_t stream, uint16_t index)
 }
 
 #define NI	(Method)NotImplemented
-/* IUnknown, then Open, Flush, Close, OpenEx. */
+/* IUnknown, then Open, Close, Flush, OpenEx. */
 static const Method metadataEditorVtable[] = { (Method)QueryInterface, (Method)AddRef, (Method)Release,
-	(Method)Open, (Method)Flush, (Method)Close, NI };
+	(Method)Open, (Method)Close, (Method)Flush, NI };
 /* IUnknown, then GetAttributeCount, GetAttributeByIndex, GetAttributeByName, SetAttribute,
    GetMarkerCount, GetMarker, AddMarker, RemoveMarker, GetScriptCount, GetScript, AddScript,
    RemoveScript, GetCodecInfoCount, GetCodecInfo, GetAttributeCountEx, GetAttributeIndices,
