@@ -69,21 +69,21 @@ namespace WMVLibrary
 			[In] 	ushort pcbLength);
 		    
 	    void  GetMarkerCount(
-	        [Out] out ushort pwStreamNum);
+	        [Out] out ushort pcMarkers);
 
 	    void  GetMarker(
 	        [In] ushort wIndex, 
 			[Out, MarshalAs(UnmanagedType.LPWStr)]StringBuilder pwszMarkerName,
 			[In, Out]ref ushort  pcchMarkerNameLen, 
-			[Out] out ulong pcnsMarkerNameTime
+			[Out] out ulong pcnsMarkerTime
 			);
 
 	    void  AddMarker(
 	        [In, MarshalAs(UnmanagedType.LPWStr)] string pszName,
-	        [In] ulong pcnsMarkerNameTime);
+	        [In] ulong cnsMarkerTime);
 
 	    void  RemoveMarker(
-	        [In] ushort pcnsMarkerNameTime);
+	        [In] ushort wIndex);
 
 	    void  GetScriptCount(
 	        [Out] out ushort pcScripts);
@@ -106,7 +106,7 @@ namespace WMVLibrary
 	        [In] ushort wIndex);
 
 	    void  GetCodecInfoCount(
-	       out uint wIndex);
+	       out uint pcCodecInfos);
 	        
 	    void  GetCodecInfo( 
 	        [In] ushort wIndex , 
@@ -121,7 +121,7 @@ namespace WMVLibrary
 	    /// <summary>
 	    /// The Ex attribute methods are the ones used by the library; stream 0 means file level.
 	    /// </summary>
-	    void 	GetAttributeCountEx([In] ushort wStreamNum, out ushort wIndex); 
+	    void 	GetAttributeCountEx([In] ushort wStreamNum, out ushort pcAttributes); 
 
 
 		void 	GetAttributeIndices([In]ushort wStreamNum, 
