@@ -286,18 +286,18 @@ namespace WMVLibrary
 		/// </summary>
 		private static void GetAttributeByIndex(ushort i, out string attrName, out byte[] attrValue)
 		{
-			ushort str;
+			ushort nameLen;
 			ushort langIndex;
 			uint valueLen;
 			StringBuilder nameStr = null;
 			attrValue = null;
-			str = 0;
+			nameLen = 0;
 			valueLen = 0;
 			WMT_ATTR_DATATYPE type;
-			header.GetAttributeByIndexEx(0, i, nameStr, ref str, out type, out langIndex, attrValue, ref valueLen);
-			nameStr = new StringBuilder(str);
+			header.GetAttributeByIndexEx(0, i, nameStr, ref nameLen, out type, out langIndex, attrValue, ref valueLen);
+			nameStr = new StringBuilder(nameLen);
 			attrValue = new byte[valueLen];
-			header.GetAttributeByIndexEx(0, i, nameStr, ref str, out type, out langIndex, attrValue, ref valueLen);
+			header.GetAttributeByIndexEx(0, i, nameStr, ref nameLen, out type, out langIndex, attrValue, ref valueLen);
 			attrName = nameStr.ToString();
 		}
 
@@ -730,16 +730,16 @@ namespace WMVLibrary
 			else
 			{
 			
-				IntPtr ptr1=Marshal.StringToCoTaskMemUni(cd.mimeType);		
-				IntPtr ptr2=Marshal.StringToCoTaskMemUni("Tagged by MetaX for Windows");
+				IntPtr mimeTypePtr=Marshal.StringToCoTaskMemUni(cd.mimeType);		
+				IntPtr descriptionPtr=Marshal.StringToCoTaskMemUni("Tagged by MetaX for Windows");
 				// Image bytes are copied into unmanaged memory because the picture value refers to
 				// them by address.
-				IntPtr ptr3=Marshal.AllocCoTaskMem(cd.data.Length);
+				IntPtr dataPtr=Marshal.AllocCoTaskMem(cd.data.Length);
 
 				int 	i;
 				for (i=0;i<cd.data.Length;i++)
 				{
-					Marshal.WriteByte(ptr3, i, cd.data[i]);
+					Marshal.WriteByte(dataPtr, i, cd.data[i]);
 				}
 
 				// Packed: MIME pointer, picture type 1, description pointer, data length 4, data
@@ -751,11 +751,11 @@ namespace WMVLibrary
 					BinaryWriter bWriter = new BinaryWriter(mStream);
 		
 					// Pointers are written at the process's pointer size.
-					bWriter.Write(BitConverter.GetBytes(ptr1.ToInt64()), 0, IntPtr.Size);
+					bWriter.Write(BitConverter.GetBytes(mimeTypePtr.ToInt64()), 0, IntPtr.Size);
 					bWriter.Write((byte)3);
-					bWriter.Write(BitConverter.GetBytes(ptr2.ToInt64()), 0, IntPtr.Size);
+					bWriter.Write(BitConverter.GetBytes(descriptionPtr.ToInt64()), 0, IntPtr.Size);
 					bWriter.Write((uint)cd.data.Length);
-					bWriter.Write(BitConverter.GetBytes(ptr3.ToInt64()), 0, IntPtr.Size);
+					bWriter.Write(BitConverter.GetBytes(dataPtr.ToInt64()), 0, IntPtr.Size);
 		
 					bWriter.Close();
 					mStream.Close();
@@ -764,9 +764,9 @@ namespace WMVLibrary
 					// frees come after it.
 					coreWriteTag("WM/Picture", binArr, WMT_ATTR_DATATYPE.WMT_TYPE_BINARY);
 				
-					Marshal.FreeCoTaskMem(ptr1);
-					Marshal.FreeCoTaskMem(ptr2);
-					Marshal.FreeCoTaskMem(ptr3);
+					Marshal.FreeCoTaskMem(mimeTypePtr);
+					Marshal.FreeCoTaskMem(descriptionPtr);
+					Marshal.FreeCoTaskMem(dataPtr);
 							
 			}
 		}
@@ -783,22 +783,22 @@ namespace WMVLibrary
 		
 				
 			
-				IntPtr ptr1=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
-				picture.MIMEType=Marshal.PtrToStringUni(ptr1);
+				IntPtr mimeTypePtr=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
+				picture.MIMEType=Marshal.PtrToStringUni(mimeTypePtr);
 				picture.pictureType=bReader.ReadByte();
-				IntPtr ptr2=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
-				picture.description=Marshal.PtrToStringUni(ptr2);
+				IntPtr descriptionPtr=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
+				picture.description=Marshal.PtrToStringUni(descriptionPtr);
 
 				// A negative length here would make Array.Resize throw.
 				int dataLen=bReader.ReadInt32();
-				IntPtr ptrData=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
+				IntPtr dataPtr=(IntPtr)(IntPtr.Size == 8 ? bReader.ReadInt64() : bReader.ReadInt32());
 				
 				picture.dataLen=(ulong)dataLen;
 				Array.Resize(ref picture.data, (int)picture.dataLen);
 				int i;
 				for(i=0;i<dataLen;i++)
 				{
-					picture.data[i]=Marshal.ReadByte(ptrData, i);
+					picture.data[i]=Marshal.ReadByte(dataPtr, i);
 				}
 
 		}
