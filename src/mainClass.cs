@@ -135,7 +135,7 @@ namespace WMVLibrary
 		///if an item in the structure is null, the item shall be removed from the file in the write process</param>			
 		public static void WriteWMVTags(string filename, WMVTags tags)
 		{
-			WMVTags currentTags=new WMVTags();
+			WMVTags currentTags;
 			// Resets the shared struct (hidden here by the parameter) so values from a previously
 			// read file do not leak into currentTags.
 			mainClass.tags = new WMVTags();
@@ -472,8 +472,6 @@ namespace WMVLibrary
 				tag1.albumArtistToggle = false;
 			if ((tag1.albumSortOrderToggle) && (tag1.albumSortOrder == tag2.albumSortOrder))
 				tag1.albumSortOrderToggle = false;
-			if ((tag1.albumTitleToggle) && (tag1.albumTitle == tag2.albumTitle))
-				tag1.albumTitleToggle = false;
 			if ((tag1.albumTitleToggle) && (tag1.albumTitle == tag2.albumTitle))
 				tag1.albumTitleToggle = false;
 			if ((tag1.authorToggle) && (tag1.author == tag2.author))
